@@ -376,6 +376,7 @@ namespace Unity
 						 ins.Operand is Instruction[] ||
 						 ins.Operand is string ||
 						 ins.Operand is int ||
+						 ins.Operand is long ||
 						 ins.Operand is sbyte ||
 						 ins.Operand is float ||
 						 ins.Operand is double)
