@@ -68,9 +68,9 @@ namespace Unity
 		}
 
 		/// <summary>
-		/// Any failure to read or index a reference assembly answers true, so the type counts as
-		/// supported and is not reported. Nothing is cached on failure, so the load is tried again
-		/// on the next call.
+		/// Any failure to read or index a reference assembly is thrown on, so the module being
+		/// verified fails rather than passing unchecked. Nothing is cached on failure, so the load
+		/// is tried again on the next call.
 		/// </summary>
 		private static bool HasType(string assemblyName, string typeFullName)
 		{
@@ -89,7 +89,7 @@ namespace Unity
 			}
 			catch
 			{
-				return true;
+				throw;
 			}
 		}
 
@@ -103,8 +103,7 @@ namespace Unity
 				// <Module> is the module's pseudo type, not a type callers can name.
 				if (type.FullName == "<Module>")
 					continue;
-				// Duplicate names throw. HasType catches this, so that assembly then reports no
-				// missing types.
+				// Duplicate names throw. HasType passes this on, so the module being verified fails.
 				if (!types.Add(type.FullName))
 					throw new Exception("Assembly contains multiple types with the same name.");
 				AddNestedTypes(types, type);

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -69,6 +70,25 @@ namespace Unity.Tests
 			Assert.StartsWith("Failed to verify \"missing.dll\": System.IO.FileNotFoundException", lines[0]);
 			Assert.Contains(Warning("System.Collections.ArrayList", MscorlibAssembly, "Unity.Tests.Sample.Sample", "Base type."), lines);
 			Assert.Equal(1, exitCode);
+
+			// With HOME at an empty folder the registry names no reference assemblies, so the
+			// sample fails rather than passing with no warnings.
+			string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+			string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WP8Verify.exe");
+			var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\"", program, samplePath))
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+				WorkingDirectory = home,
+			};
+			start.EnvironmentVariables["HOME"] = home;
+			using (Process process = Process.Start(start))
+			{
+				string output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				Assert.StartsWith(string.Format("Failed to verify \"{0}\": System.IO.DirectoryNotFoundException", samplePath), output);
+				Assert.Equal(1, process.ExitCode);
+			}
 		}
 	}
 }
