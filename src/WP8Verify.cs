@@ -74,23 +74,16 @@ namespace Unity
 		/// </summary>
 		private static bool HasType(string assemblyName, string typeFullName)
 		{
-			try
+			HashSet<string> types;
+			if (!assemblies.TryGetValue(assemblyName, out types))
 			{
-				HashSet<string> types;
-				if (!assemblies.TryGetValue(assemblyName, out types))
-				{
-					string path = GetReferenceAssembliesPath();
-					string assemblyFullName;
-					types = GetTypes(Path.Combine(path, assemblyName + ".dll"), out assemblyFullName);
-					assemblies.Add(assemblyName, types);
-					assemblyFullNames.Add(assemblyName, assemblyFullName);
-				}
-				return types.Contains(typeFullName);
+				string path = GetReferenceAssembliesPath();
+				string assemblyFullName;
+				types = GetTypes(Path.Combine(path, assemblyName + ".dll"), out assemblyFullName);
+				assemblies.Add(assemblyName, types);
+				assemblyFullNames.Add(assemblyName, assemblyFullName);
 			}
-			catch
-			{
-				throw;
-			}
+			return types.Contains(typeFullName);
 		}
 
 		private static HashSet<string> GetTypes(string path, out string assemblyFullName)
