@@ -77,9 +77,8 @@ namespace Unity
 			HashSet<string> types;
 			if (!assemblies.TryGetValue(assemblyName, out types))
 			{
-				string path = GetReferenceAssembliesPath();
 				string assemblyFullName;
-				types = GetTypes(Path.Combine(path, assemblyName + ".dll"), out assemblyFullName);
+				types = GetTypes(Path.Combine(GetReferenceAssembliesPath(), assemblyName + ".dll"), out assemblyFullName);
 				assemblies.Add(assemblyName, types);
 				assemblyFullNames.Add(assemblyName, assemblyFullName);
 			}
@@ -388,8 +387,7 @@ namespace Unity
 			if (!warnings.Add(hash))
 				return;
 
-			string message = string.Format(@"Windows Phone 8 doesn't support ""{0}, {1}"". Used by ""{2}, {3}"". Context: {4}", type, assembly, typeName, moduleName, context);
-			Console.WriteLine(message);
+			Console.WriteLine(@"Windows Phone 8 doesn't support ""{0}, {1}"". Used by ""{2}, {3}"". Context: {4}", type, assembly, typeName, moduleName, context);
 		}
 	}
 }
